@@ -13,8 +13,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
 using System.Drawing;
-class Updater:Form{
-const string BaseUrl="https://release-host.example/updates/";
+partial class Updater:Form{
+static readonly string Server=Environment.GetEnvironmentVariable("UPDATE_SERVER")??"https://release-host.example/",BaseUrl=Server+"updates/";
 string config=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorleVex");
 TextBox folder=new TextBox{Width=540};Label status=new Label{Width=610,Height=100,Text="Выберите существующую папку расширения с manifest.json."};
 Button check=new Button{Text="Проверить версию",Width=200};Button updateNow=new Button{Text="Обновить сейчас",Width=246};
@@ -24,7 +24,7 @@ public Updater(){
 Text="Клик Админ — обновление";Width=660;Height=470;FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;
 var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(15),FlowDirection=FlowDirection.TopDown,WrapContents=false};
 Controls.Add(panel);panel.Controls.Add(new Label{Text="Папка установленного расширения",AutoSize=true});panel.Controls.Add(folder);
-var b=new Button{Text="Выбрать папку",Width=150};panel.Controls.Add(b);panel.Controls.Add(status);var d=new FlowLayoutPanel{Width=610,Height=40};d.Controls.Add(check);panel.Controls.Add(d);
+var b=new Button{Text="Выбрать папку",Width=150};panel.Controls.Add(b);panel.Controls.Add(status);var d=new FlowLayoutPanel{Width=610,Height=40};d.Controls.Add(check);d.Controls.Add(updateNow);panel.Controls.Add(d);
 panel.Controls.Add(new Label{Text="После установки Клик автоматически перезапустится в браузере.\nАктивные операции завершатся перед перезапуском.",AutoSize=true});
 // Recovery of an interrupted swap runs before any other work. If it fails, the error is shown and
 // rethrown, so the form never opens.
@@ -102,12 +102,16 @@ for(DirectoryInfo d=new DirectoryInfo(full);d!=null;d=d.Parent)if((d.Attributes&
 // The swap moves the extension folder, so the running executable must not sit inside it.
 if(Application.ExecutablePath.StartsWith(full+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("Обновлятор должен находиться вне папки расширения.");
 var m=Manifest(path);var name=Field(m,"name");if(name!="Клик Админ"&&name!="Вега Админ Мультиакк")throw new Exception("Это не папка расширения Клик Админ.");}
-async Task<bool>Check(){if(busy)return false;SetBusy(true);updateAvailable=false;release=null;string folderPath=folder.Text;
-try{ValidateFolder(folderPath);status.Text="Проверяю подписанный выпуск…";var data=await Task.Run(delegate{
-var payload=Download(BaseUrl+"latest.json",32768);var signature=Download(BaseUrl+"latest.sig",4096);
+/// <summary>
+/// Downloads and verifies updates/&lt;name&gt;.json: Check reads "latest", SelfUpdate "updater".
+/// </summary>
+static Dictionary<string,object>Notice(string name){var payload=Download(BaseUrl+name+".json",32768);var signature=Download(BaseUrl+name+".sig",4096);
 // The signature covers the raw payload bytes and is checked before parsing, so no unsigned field
 // ever reaches Parse.
-using(var rsa=new RSACryptoServiceProvider()){rsa.FromXmlString(PublicKey);if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))throw new Exception("Подпись обновления недействительна.");}return Parse(payload);});
+using(var rsa=new RSACryptoServiceProvider()){rsa.FromXmlString(PublicKey);if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))throw new Exception("Подпись обновления недействительна.");}return Parse(payload);}
+async Task<bool>Check(){if(busy)return false;SetBusy(true);updateAvailable=false;release=null;string folderPath=folder.Text;
+try{ValidateFolder(folderPath);status.Text="Проверяю подписанный выпуск…";var data=await Task.Run(delegate{
+return Notice("latest");});
 var remote=data;var version=new Version(Field(remote,"version"));var installed=Manifest(folderPath);var current=new Version(Field(installed,"version"));
 if(Field(remote,"file")!="draterio-admin-"+version+".zip")throw new Exception("Некорректный пакет.");release=remote;status.Text="Установлено: "+current+". Доступно: "+version+".\n"+(version>current?"Нажмите «Обновить сейчас». Закрывать браузер не нужно.":"Обновление не требуется.");updateAvailable=version>current;return true;}
 catch(Exception ex){status.Text=ex.Message;return false;}
@@ -123,7 +127,7 @@ try{
  // Versions are compared again because the folder may have changed since Check ran.
  var version=new Version(Field(data,"version"));var installed=new Version(Field(Manifest(folderPath),"version"));if(version<=installed)throw new Exception("Эта версия уже установлена.");
  status.Text="Скачиваю и проверяю пакет…";Func<byte[]>work=delegate{
- return Download("https://release-host.example/downloads/"+Field(data,"file"),20000000);};
+ return Download(Server+"downloads/"+Field(data,"file"),20000000);};
  byte[]bytes=await Task.Run(work);
  if(Hash(bytes)!=Field(data,"sha256"))throw new Exception("Контрольная сумма пакета не совпала.");
  string current=Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);string staging=current+".draterio-stage-"+Guid.NewGuid().ToString("N");string backup=current+".draterio-backup-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");
