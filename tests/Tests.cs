@@ -28,15 +28,15 @@ File.WriteAllText(Config("transaction.json"),"{\"current\":\""+ext+"\",\"staging
 var w=new Updater();Assert.Equal("1.1",Version(ext));Assert.False(File.Exists(Config("transaction.json")));Assert.NotNull(Find(w,ext));
 foreach(var text in new[]{"Выбрать папку","Проверить версию","Обновить сейчас","Найти в браузерах","Открыть журнал","Автообновление в фоне и запуск вместе с Windows"})Assert.NotNull(Find(w,text));
 Directory.Delete(ext,true);File.WriteAllText(Config("transaction.json"),"{\"current\":\""+ext+"\",\"staging\":\""+ext+".stage\",\"backup\":\""+ext+".backup\"}");
-new Updater();Assert.Equal("1.0",Version(ext));Assert.False(File.Exists(Config("transaction.json")));}
+typeof(Updater).GetNestedType("Transaction",BindingFlags.NonPublic).GetMethod("Recover").Invoke(null,new object[]{Config("transaction.json")});Assert.Equal("1.0",Version(ext));Assert.False(File.Exists(Config("transaction.json")));}
 
 [Fact]public void FindInBrowsersKeepsEachValidFolderOnce(){
 var w=new Updater();Assert.StartsWith("Папку автоматически найти не удалось",Status(w));
 Action<string,string[]>prefs=(file,paths)=>{file=Path.Combine(root,file);Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllText(file,"{\"extensions\":{\"settings\":{\"packed\":{}"+string.Concat(paths.Select((p,i)=>",\"e"+i+"\":{\"path\":\""+p+"\"}"))+"}}}");};
 string good=Extension("good","1.0");prefs("Google/Chrome/User Data/Default/Preferences",new[]{good,Extension("other","1.0","Другое")});prefs("Microsoft/Edge/User Data/Profile 1/Secure Preferences",new[]{good});
-Directory.CreateDirectory(Path.Combine(root,"Yandex/YandexBrowser/User Data/Default"));File.WriteAllText(Path.Combine(root,"Yandex/YandexBrowser/User Data/Default/Secure Preferences"),"{");
+Directory.CreateDirectory(Path.Combine(root,"Yandex/YandexBrowser/User Data/Default"));File.WriteAllText(Path.Combine(root,"Yandex/YandexBrowser/User Data/Default/Preferences"),"{");
 Click(Find(w,"Найти в браузерах"));Assert.Equal(good,Get<TextBox>(w,"folder").Text);Assert.Equal(good,File.ReadAllText(Config("folder.txt")));
-prefs("Yandex/YandexBrowser/User Data/Default/Preferences",new[]{Extension("second","1.0")});Click(Find(w,"Найти в браузерах"));Assert.StartsWith("Найдено несколько папок",Status(w));}
+prefs("Yandex/YandexBrowser/User Data/Default/Secure Preferences",new[]{Extension("second","1.0")});Click(Find(w,"Найти в браузерах"));Assert.StartsWith("Найдено несколько папок",Status(w));}
 
 [Fact]public void CheckRefusesANoticeNotSignedByTheMaker(){
 string ext=Extension("ext","1.0");File.WriteAllText(Config("folder.txt"),ext);var w=new Updater();Serve("latest","{\"version\":\"1.1\",\"file\":\"draterio-admin-1.1.zip\",\"sha256\":\"00\"}");
@@ -48,9 +48,9 @@ string ext=Extension("ext","1.0");File.WriteAllText(Config("folder.txt"),ext);va
 Click(Find(w,"Обновить сейчас"));Wait(()=>File.Exists(Config("updater.log"))&&File.ReadAllText(Config("updater.log")).Contains("Самообновление"));
 Assert.Equal("Подпись обновления недействительна.",Status(w));Assert.Equal("1.0",Version(ext));Assert.Empty(Directory.GetDirectories(root,"ext.draterio*"));}
 
-[Fact]public void ManualUpdateFlowInstallsOnlyAfterASuccessfulCheckAndChecksSelfLast(){
+[Fact]public async Task ManualUpdateFlowInstallsOnlyAfterASuccessfulCheckAndChecksSelfLast(){
 foreach(var c in new[]{Tuple.Create(true,true,"check install self"),Tuple.Create(true,false,"check self"),Tuple.Create(false,true,"check self")}){var calls=new List<string>();
-ManualUpdateFlow.Run(()=>{calls.Add("check");return Task.FromResult(c.Item1);},()=>c.Item2,()=>{calls.Add("install");return Task.FromResult(true);},()=>{calls.Add("self");return Task.FromResult(false);}).Wait();Assert.Equal(c.Item3,string.Join(" ",calls));}}
+await ManualUpdateFlow.Run(()=>{calls.Add("check");return Task.FromResult(c.Item1);},()=>c.Item2,()=>{calls.Add("install");return Task.FromResult(true);},()=>{calls.Add("self");return Task.FromResult(false);});Assert.Equal(c.Item3,string.Join(" ",calls));}}
 
 [Fact]public void InstallSwapsInAVerifiedPackageAndRefusesOthersBeforeTheSwap(){
 string ext=Extension("ext","1.0");File.WriteAllText(Config("folder.txt"),ext);var w=new Updater();
