@@ -44,7 +44,7 @@ FormClosing+=delegate(object s,FormClosingEventArgs e){if(!exiting&&e.CloseReaso
 auto.CheckedChanged+=delegate{if(auto.Checked){if(File.Exists(Path.Combine(config,"manual-mode")))File.Delete(Path.Combine(config,"manual-mode"));}else File.WriteAllText(Path.Combine(config,"manual-mode"),"1");SetStartup();};SetStartup();
 var findButton=new Button{Text="Найти в браузерах",Width=180};panel.Controls.Add(findButton);
 Action find=delegate{var paths=Discovery.Paths();if(paths.Count==1){folder.Text=paths[0];File.WriteAllText(Path.Combine(config,"folder.txt"),folder.Text);status.Text="Найдена папка установленного расширения.";}
-else if(paths.Count>1){var choices=new ComboBox{Width=540,DropDownStyle=ComboBoxStyle.DropDownList};choices.Items.AddRange(paths.ToArray());choices.SelectedIndexChanged+=delegate{folder.Text=Convert.ToString(choices.SelectedItem);File.WriteAllText(Path.Combine(config,"folder.txt"),folder.Text);};panel.Controls.Add(choices);status.Text="Найдено несколько папок. Выберите нужную в списке.";}
+else if(paths.Count>1){var choices=new ComboBox{Width=540,DropDownStyle=ComboBoxStyle.DropDownList};choices.Items.AddRange(paths.ToArray());choices.SelectedIndexChanged+=delegate{folder.Text=Convert.ToString(choices.SelectedItem);File.WriteAllText(Path.Combine(config,"folder.txt"),folder.Text);};foreach(var old in panel.Controls.OfType<ComboBox>().ToList()){panel.Controls.Remove(old);old.Dispose();}panel.Controls.Add(choices);status.Text="Найдено несколько папок. Выберите нужную в списке.";}
 else status.Text="Папку автоматически найти не удалось. Выберите её вручную один раз.";};
 findButton.Click+=delegate{find();};if(string.IsNullOrWhiteSpace(folder.Text)||!Directory.Exists(folder.Text))find();
 var log=new Button{Text="Открыть журнал",Width=180};panel.Controls.Add(log);
@@ -122,7 +122,7 @@ finally{SetBusy(false);}
 /// catch sets it back, so a failed install is retried on the next tick.
 /// </summary>
 async Task<bool>Install(){if(busy||release==null)return false;SetBusy(true);updateAvailable=false;string folderPath=folder.Text;var data=release;
-try{
+string staging=null;try{
  ValidateFolder(folderPath);
  // Versions are compared again because the folder may have changed since Check ran.
  var version=new Version(Field(data,"version"));var installed=new Version(Field(Manifest(folderPath),"version"));if(version<=installed)throw new Exception("Эта версия уже установлена.");
@@ -130,7 +130,7 @@ try{
  return Download(Server+"downloads/"+Field(data,"file"),20000000);};
  byte[]bytes=await Task.Run(work);
  if(Hash(bytes)!=Field(data,"sha256"))throw new Exception("Контрольная сумма пакета не совпала.");
- string current=Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);string staging=current+".draterio-stage-"+Guid.NewGuid().ToString("N");string backup=current+".draterio-backup-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");
+ string current=Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);staging=current+".draterio-stage-"+Guid.NewGuid().ToString("N");string backup=current+".draterio-backup-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");
  // Each entry's declared Length is added up before extraction, so the unpacked total stays capped
  // at 100,000,000 bytes. The resolved path must lie strictly under staging, and names with ':' are
  // refused, so no entry can write outside the staging folder. Entries whose names end in '/' are
@@ -143,7 +143,7 @@ try{
  // install stops before anything is swapped.
  var oldInfo=Manifest(current);var newInfo=Manifest(staging);if(oldInfo.ContainsKey("key")&&(!newInfo.ContainsKey("key")||Field(oldInfo,"key")!=Field(newInfo,"key")))throw new Exception("Ключ расширения изменился: обновление отменено.");
  Transaction.Swap(current,staging,backup,Path.Combine(config,"transaction.json"));File.WriteAllText(Path.Combine(config,"folder.txt"),current);Log("Установлена версия "+Field(data,"version"));tray.ShowBalloonTip(5000,"Клик Админ","Установлена версия "+Field(data,"version")+". Клик автоматически перезапустится в браузере после завершения активных операций.",ToolTipIcon.Info);status.Text="Установлена версия "+Field(data,"version")+".\nКлик перезапустится автоматически в течение минуты после завершения активных операций.\nРезервная копия: "+backup;return true;}
-catch(Exception ex){updateAvailable=true;status.Text="Обновление не завершено: "+ex.Message;Log(status.Text);tray.ShowBalloonTip(7000,"Клик Админ",status.Text,ToolTipIcon.Warning);return false;}
+catch(Exception ex){if(staging!=null&&Directory.Exists(staging))try{Directory.Delete(staging,true);}catch{}updateAvailable=true;status.Text="Обновление не завершено: "+ex.Message;Log(status.Text);tray.ShowBalloonTip(7000,"Клик Админ",status.Text,ToolTipIcon.Warning);return false;}
 finally{SetBusy(false);}
 }
 [STAThread]static void Main(){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;if(SelfUpdate.HandleHelper(Environment.GetCommandLineArgs()))return;string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorleVex",@"app");string self=Path.Combine(dir,@"TorleVex.exe");

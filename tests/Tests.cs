@@ -58,7 +58,7 @@ Func<byte[],string,string>install=(zip,sha)=>{Served["/downloads/draterio-admin-
 typeof(Updater).GetField("release",BindingFlags.NonPublic|BindingFlags.Instance).SetValue(w,new Dictionary<string,object>{{"version","1.1"},{"file","draterio-admin-1.1.zip"},{"sha256",sha}});Wait((Task<bool>)Call(w,"Install"));return Status(w);};
 var good=Zip("manifest.json",Manifest("Клик Админ","1.1","K"),"js/","","js/bg.js","x");
 foreach(var c in new[]{Tuple.Create(good,"00","Контрольная сумма пакета не совпала."),Tuple.Create(Zip("manifest.json",Manifest("Клик Админ","1.1","K"),"../evil.js","x"),(string)null,"Недопустимый путь в архиве."),Tuple.Create(Zip("manifest.json",Manifest("Клик Админ","1.1","L")),(string)null,"Ключ расширения изменился")}){
-Assert.Contains(c.Item3,install(c.Item1,c.Item2));Assert.Equal("1.0",Version(ext));Assert.True(Get<bool>(w,"updateAvailable"));}
+Assert.Contains(c.Item3,install(c.Item1,c.Item2));Assert.Equal("1.0",Version(ext));Assert.Empty(Directory.GetDirectories(root,"ext.draterio-stage-*"));Assert.True(Get<bool>(w,"updateAvailable"));}
 string backup=install(good,null).Split(new[]{"Резервная копия: "},StringSplitOptions.None)[1];
 Assert.Equal("1.1",Version(ext));Assert.True(File.Exists(Path.Combine(ext,"js","bg.js")));Assert.Equal("1.0",Version(backup));Assert.Equal(ext,File.ReadAllText(Config("folder.txt")));Assert.Contains("Установлена версия 1.1",File.ReadAllText(Config("updater.log")));Assert.False(File.Exists(Config("transaction.json")));}
 
