@@ -110,9 +110,8 @@ static Dictionary<string,object>Notice(string name){var payload=Download(BaseUrl
 // ever reaches Parse.
 using(var rsa=new RSACryptoServiceProvider()){rsa.FromXmlString(PublicKey);if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))throw new Exception("Подпись обновления недействительна.");}return Parse(payload);}
 async Task<bool>Check(){if(busy)return false;SetBusy(true);updateAvailable=false;release=null;string folderPath=folder.Text;
-try{ValidateFolder(folderPath);status.Text="Проверяю подписанный выпуск…";var data=await Task.Run(delegate{
-return Notice("latest");});
-var remote=data;var version=new Version(Field(remote,"version"));var installed=Manifest(folderPath);var current=new Version(Field(installed,"version"));
+try{ValidateFolder(folderPath);status.Text="Проверяю подписанный выпуск…";var remote=await Task.Run(delegate{return Notice("latest");});
+var version=new Version(Field(remote,"version"));var installed=Manifest(folderPath);var current=new Version(Field(installed,"version"));
 if(Field(remote,"file")!="draterio-admin-"+version+".zip")throw new Exception("Некорректный пакет.");release=remote;status.Text="Установлено: "+current+". Доступно: "+version+".\n"+(version>current?"Нажмите «Обновить сейчас». Закрывать браузер не нужно.":"Обновление не требуется.");updateAvailable=version>current;return true;}
 catch(Exception ex){status.Text=ex.Message;return false;}
 finally{SetBusy(false);}
