@@ -121,13 +121,12 @@ finally{SetBusy(false);}
 /// catch sets it back, so a failed install is retried on the next tick.
 /// </summary>
 async Task<bool>Install(){if(busy||release==null)return false;SetBusy(true);updateAvailable=false;string folderPath=folder.Text;var data=release;
-string staging=null;try{
+string staging=null;
+try{
  ValidateFolder(folderPath);
  // Versions are compared again because the folder may have changed since Check ran.
  var version=new Version(Field(data,"version"));var installed=new Version(Field(Manifest(folderPath),"version"));if(version<=installed)throw new Exception("Эта версия уже установлена.");
- status.Text="Скачиваю и проверяю пакет…";Func<byte[]>work=delegate{
- return Download(Server+"downloads/"+Field(data,"file"),20000000);};
- byte[]bytes=await Task.Run(work);
+ status.Text="Скачиваю и проверяю пакет…";byte[]bytes=await Task.Run(delegate{return Download(Server+"downloads/"+Field(data,"file"),20000000);});
  if(Hash(bytes)!=Field(data,"sha256"))throw new Exception("Контрольная сумма пакета не совпала.");
  string current=Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);staging=current+".draterio-stage-"+Guid.NewGuid().ToString("N");string backup=current+".draterio-backup-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");
  // Each entry's declared Length is added up before extraction, so the unpacked total stays capped
