@@ -144,7 +144,7 @@ try{
 catch(Exception ex){if(staging!=null&&Directory.Exists(staging))try{Directory.Delete(staging,true);}catch{}updateAvailable=true;status.Text="Обновление не завершено: "+ex.Message;Log(status.Text);tray.ShowBalloonTip(7000,"Клик Админ",status.Text,ToolTipIcon.Warning);return false;}
 finally{SetBusy(false);}
 }
-[STAThread]static void Main(){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;if(SelfUpdate.HandleHelper(Environment.GetCommandLineArgs()))return;string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorleVex",@"app");string self=Path.Combine(dir,@"TorleVex.exe");
+[STAThread]static void Main(){if(SelfUpdate.HandleHelper(Environment.GetCommandLineArgs()))return;string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorleVex","app");string self=Path.Combine(dir,"TorleVex.exe");
 // A copy started from elsewhere installs itself into the fixed app folder, launches that copy and
 // exits. The mutex then allows only one running instance.
 if(!string.Equals(Application.ExecutablePath,self,StringComparison.OrdinalIgnoreCase)){try{Directory.CreateDirectory(dir);File.Copy(Application.ExecutablePath,self,true);Process.Start(self);}catch(Exception ex){MessageBox.Show("Не удалось установить обновлятор. Закройте старый обновлятор через значок в трее → Выход и запустите снова. "+ex.Message);}return;}ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;Application.EnableVisualStyles();bool created;using(new System.Threading.Mutex(true,"DraterioAdminUpdater",out created)){if(!created){MessageBox.Show("Обновлятор уже открыт.");return;}Application.Run(new Updater());}}
