@@ -24,7 +24,7 @@ public Updater(){
 Text="Клик Админ — обновление";Width=660;Height=470;FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;
 var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(15),FlowDirection=FlowDirection.TopDown,WrapContents=false};
 Controls.Add(panel);panel.Controls.Add(new Label{Text="Папка установленного расширения",AutoSize=true});panel.Controls.Add(folder);
-var b=new Button{Text="Выбрать папку",Width=150};panel.Controls.Add(b);panel.Controls.Add(status);var d=new FlowLayoutPanel{Width=610,Height=40};d.Controls.Add(check);d.Controls.Add(updateNow);panel.Controls.Add(d);
+var b=new Button{Text="Выбрать папку",Width=150};panel.Controls.Add(b);panel.Controls.Add(status);var buttons=new FlowLayoutPanel{Width=610,Height=40};buttons.Controls.Add(check);buttons.Controls.Add(updateNow);panel.Controls.Add(buttons);
 panel.Controls.Add(new Label{Text="После установки Клик автоматически перезапустится в браузере.\nАктивные операции завершатся перед перезапуском.",AutoSize=true});
 // Recovery of an interrupted swap runs before any other work. If it fails, the error is shown and
 // rethrown, so the form never opens.
